@@ -17,7 +17,7 @@ using System.Web.Script.Serialization;
 internal sealed class AlvalixSetup : Form
 {
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
-    const string Website = "https://fahrten-portal.example";
+    static readonly string Website = Environment.GetEnvironmentVariable("ALVALIX_WEBSITE") ?? "https://fahrten-portal.example";
     readonly string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Alvalix");
     readonly string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RoadlineCompanion");
     readonly TextBox code = new TextBox();
@@ -193,7 +193,7 @@ internal sealed class AlvalixSetup : Form
                 status.Text = "Verbinde den PC mit deiner Fahrtenchronik …";
                 using (HttpClient client = Client())
                 {
-                    var answer = await client.PostAsync("https://fahrten-portal.example/api/tracking/pair-claim", new StringContent(Json.Serialize(new { code = claimCode }), Encoding.UTF8, "application/json"));
+                    var answer = await client.PostAsync(Website + "/api/tracking/pair-claim", new StringContent(Json.Serialize(new { code = claimCode }), Encoding.UTF8, "application/json"));
                     var message = Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(await answer.Content.ReadAsStringAsync());
                     if (!answer.IsSuccessStatusCode) throw new InvalidOperationException(message.ContainsKey("error") ? (string)message["error"] : "Verbindung fehlgeschlagen.");
                     string secret = (string)message["secret"], deviceId = (string)message["deviceId"];
@@ -235,7 +235,7 @@ internal sealed class AlvalixSetup : Form
     }
     static void Shortcut(string path, string target, string args, string icon)
     {
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
+        Type t = Type.GetType("WScript.Shell, WScript") ?? Type.GetTypeFromProgID("WScript.Shell");
         dynamic shell = Activator.CreateInstance(t);
         dynamic link = shell.CreateShortcut(path);
         link.TargetPath = target;
