@@ -297,13 +297,13 @@ internal sealed class AlvalixSetup : Form
     static void StopMenu(string data)
     {
         Directory.CreateDirectory(data); string request = Path.Combine(data, "menu-stop.request"); File.WriteAllText(request, "stop");
-        using (var global = new Mutex(false, "Local\\AlvalixMenu"))
+        using (var menu = new Mutex(false, "Local\\AlvalixMenu"))
         {
             bool owns = false;
             // The menu is asked through menu-stop.request to exit. This then waits up to 15
             // seconds for it to release its mutex, and throws if it does not.
-            try { try { owns = global.WaitOne(15000); } catch (AbandonedMutexException) { owns = true; } if (!owns) throw new IOException("Menu still active"); }
-            finally { if (owns) global.ReleaseMutex(); }
+            try { try { owns = menu.WaitOne(15000); } catch (AbandonedMutexException) { owns = true; } if (!owns) throw new IOException("Menu still active"); }
+            finally { if (owns) menu.ReleaseMutex(); }
         }
         // The request file is removed only after the menu has let go, so a menu started later does
         // not stop itself at once.
