@@ -82,8 +82,7 @@ internal sealed class AlvalixSetup : Form
         install.SetBounds(28, 526, 220, 38); install.Text = "Einrichten"; install.Click += async delegate { await Install(); }; Controls.Add(install);
         // With a saved credential the code may stay empty, as the Install check allows.
         status.SetBounds(265, 518, 355, 72); status.Text = File.Exists(Path.Combine(data, "credential.bin")) ? "Vorhandene Verbindung erkannt. Der Code kann leer bleiben." : "Code bitte ausschließlich hier eingeben."; Controls.Add(status);
-        foreach (Control control in Controls) if (control is Button) {
-            var b = (Button)control;
+        foreach (Control control in Controls) if (control is Button b) {
             b.BackColor = Color.FromArgb(43, 65, 49); b.ForeColor = ForeColor;
             b.FlatStyle = FlatStyle.Flat; b.FlatAppearance.BorderColor = Color.FromArgb(170, 200, 143);
         }
@@ -169,7 +168,7 @@ internal sealed class AlvalixSetup : Form
             bool connect = !connected || claimCode.Length > 0;
             // The claim code is 48 lowercase hex characters. Uppercase or spaced input fails here,
             // before anything is unpacked.
-            if (connect && !System.Text.RegularExpressions.Regex.IsMatch(claimCode, "^[a-f0-9]{48}$")) throw new InvalidOperationException("Bitte zuerst den Einrichtungscode von der Website eingeben.");
+            if (connect && !Regex.IsMatch(claimCode, "^[a-f0-9]{48}$")) throw new InvalidOperationException("Bitte zuerst den Einrichtungscode von der Website eingeben.");
             string pluginFolder = Path.Combine(game.Text.Trim(), "bin", "win_x64", "plugins");
             // The plugin is added only if no scs-telemetry.dll exists anywhere under the plugins
             // folder. An existing plugin from another source is left in place.
