@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
@@ -9,6 +10,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Windows.Forms;
@@ -77,7 +79,7 @@ internal sealed class AlvalixSetup : Form
         plugin.SetBounds(28, 438, 590, 28); plugin.BackColor = BackColor; plugin.Text = "Lesendes Telemetrie-Plugin ergänzen, falls noch keines vorhanden ist"; plugin.Checked = true; Controls.Add(plugin);
         updates.SetBounds(28, 469, 590, 34); updates.BackColor = BackColor; updates.Text = "Updates automatisch prüfen und nach Spielende installieren"; updates.Checked = true;
         // A missing or malformed updates.json keeps the default of on.
-        try { var saved = Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "updates.json"))); updates.Checked = (bool)saved["enabled"]; } catch { }
+        try { var saved = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "updates.json"))); updates.Checked = (bool)saved["enabled"]; } catch { }
         Controls.Add(updates);
         install.SetBounds(28, 526, 220, 38); install.Text = "Einrichten"; install.Click += async delegate { await Install(); }; Controls.Add(install);
         // With a saved credential the code may stay empty, as the Install check allows.
@@ -129,14 +131,14 @@ internal sealed class AlvalixSetup : Form
         return client;
     }
     static string Hash(byte[] bytes) { using (SHA512 sha = SHA512.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
-    async System.Threading.Tasks.Task Runtime()
+    async Task Runtime()
     {
         string dotnetRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet", "shared", "Microsoft.NETCore.App");
         // No download happens if a system-wide .NET 10 runtime or a private copy under root
         // already exists.
         if (Directory.Exists(dotnetRoot) && Directory.GetDirectories(dotnetRoot, "10.*").Any()) return;
         if (File.Exists(Path.Combine(root, "Runtime", "dotnet.exe"))) return;
-        var runtime = Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(ResourceText("runtime.json"));
+        var runtime = Json.Deserialize<Dictionary<string, object>>(ResourceText("runtime.json"));
         string url = (string)runtime["url"], expectedHash = (string)runtime["hash"];
         Uri microsoftUrl = new Uri(url);
         // The runtime URL comes from embedded metadata. It must still be an https address on the
@@ -156,7 +158,7 @@ internal sealed class AlvalixSetup : Form
             using (var stream = new MemoryStream(bytes)) Extract(stream, Path.Combine(root, "Runtime"));
         }
     }
-    async System.Threading.Tasks.Task Install()
+    async Task Install()
     {
         install.Enabled = false;
         try
@@ -193,7 +195,7 @@ internal sealed class AlvalixSetup : Form
                 using (HttpClient client = Client())
                 {
                     var answer = await client.PostAsync(Website + "/api/tracking/pair-claim", new StringContent(Json.Serialize(new { code = claimCode }), Encoding.UTF8, "application/json"));
-                    var message = Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(await answer.Content.ReadAsStringAsync());
+                    var message = Json.Deserialize<Dictionary<string, object>>(await answer.Content.ReadAsStringAsync());
                     if (!answer.IsSuccessStatusCode) throw new InvalidOperationException(message.ContainsKey("error") ? (string)message["error"] : "Verbindung fehlgeschlagen.");
                     string secret = (string)message["secret"], deviceId = (string)message["deviceId"];
                     // The reply is accepted only if it names this exact site and the secret and id
@@ -368,7 +370,7 @@ internal sealed class AlvalixSetup : Form
                 string sourcePlugin = FileHash(Path.Combine(root, "Telemetry", "scs-telemetry.dll"));
                 try
                 {
-                    var installation = Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "installation.json")));
+                    var installation = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "installation.json")));
                     game = (string)installation["gamePath"]; string installed = Path.Combine(game, "bin", "win_x64", "plugins", "scs-telemetry.dll");
                     telemetryManaged = (bool)installation["telemetryManaged"];
                     // The installed plugin is overwritten only if it still matches the recorded
@@ -417,7 +419,7 @@ internal sealed class AlvalixSetup : Form
         // The package must never ship user credentials or state, nor entries that climb out of the
         // target folder.
         if (names.Any(n => n.Contains("..") || n.Contains("credential") || n.Contains("state.json") || n.Contains("device.json"))) throw new Exception("Unsafe package");
-        var runtimeMetadata = Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(ResourceText("runtime.json"));
+        var runtimeMetadata = Json.Deserialize<Dictionary<string, object>>(ResourceText("runtime.json"));
         // This is the same URL prefix check that Runtime() applies, plus the 128-character SHA-512
         // length.
         if (!((string)runtimeMetadata["url"]).StartsWith("https://builds.dotnet.microsoft.com/dotnet/Runtime/10.") || ((string)runtimeMetadata["hash"]).Length != 128) throw new Exception("Runtime metadata missing");
